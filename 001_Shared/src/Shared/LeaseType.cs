@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Server.Shared;
+
+public enum LeaseType
+{
+   Floating,
+   Borrow
+}

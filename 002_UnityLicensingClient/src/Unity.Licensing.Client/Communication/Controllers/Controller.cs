@@ -1,0 +1,9 @@
+using Unity.Licensing.Ipc.Messages;
+
+namespace Unity.Licensing.Client.Communication.Controllers
+{
+    public abstract class Controller<TMessage> : IController where TMessage : Message
+    {
+        public abstract Response HandleRequest(TMessage request);
+    }
+}

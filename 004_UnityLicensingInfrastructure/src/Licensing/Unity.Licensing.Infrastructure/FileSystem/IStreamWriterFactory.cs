@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Infrastructure.FileSystem
+{
+    public interface IStreamWriterFactory
+    {
+        System.Xml.XmlWriter CreateXmlWriter(string path);
+    }
+}
