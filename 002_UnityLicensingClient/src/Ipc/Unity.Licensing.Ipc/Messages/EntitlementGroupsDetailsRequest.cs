@@ -1,0 +1,6 @@
+namespace Unity.Licensing.Ipc.Messages
+{
+    public class EntitlementGroupsDetailsRequest : Message
+    {
+    }
+}

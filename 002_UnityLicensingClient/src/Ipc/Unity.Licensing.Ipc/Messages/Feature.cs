@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Ipc.Messages
+{
+    public enum Feature
+    {
+        Borrow
+    }
+}

@@ -1,0 +1,9 @@
+namespace Unity.Licensing.Ipc.Messages
+{
+    public enum LicenseTypes
+    {
+        Ulf,
+        Entitlements,
+        Floating
+    }
+}

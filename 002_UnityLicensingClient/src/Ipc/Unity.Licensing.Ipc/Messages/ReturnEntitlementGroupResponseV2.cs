@@ -1,0 +1,6 @@
+namespace Unity.Licensing.Ipc.Messages
+{
+    public class ReturnEntitlementGroupResponseV2 : MultiStatusResponse<SubStatus>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Ipc.Messages
+{
+    public class SerialNumberValidationResponse : Response
+    {
+        public bool IsValid { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Ipc.Messages
+{
+    public class ULFActivationRequest : Message
+    {
+        public string Serial { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Unity.Licensing.Ipc.Messages
+{
+    public class UpdateLicenseResponseV2 : MultiStatusResponse<SubStatus>
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Unity.Licensing.Ipc.Notifications
+{
+    public class LicenseExpiredNotification : Notification<LicenseExpiredNotificationDetails[]>
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace Unity.Licensing.Platform
+{
+    public interface IPlatformPermissionService
+    {
+        /// <inheritdoc cref="PlatformHelper.DropDirectoryOwnership"/>
+        int? DropDirectoryOwnership(string dir);
+    }
+}

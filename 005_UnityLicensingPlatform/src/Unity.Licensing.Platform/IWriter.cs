@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Platform
+{
+    public interface IWriter
+    {
+        void Write(string path, string[] lines);
+    }
+}

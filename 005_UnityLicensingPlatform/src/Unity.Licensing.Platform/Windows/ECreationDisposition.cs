@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Platform.Windows
+{
+    public enum ECreationDisposition : uint
+    {
+        OpenExisting = 3
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+
+namespace Unity.Licensing.Platform.Windows
+{
+    [Flags]
+    public enum EFileAccess : uint
+    {
+        None = 0
+    }
+}

@@ -1,0 +1,7 @@
+namespace Unity.Licensing.Platform.Windows
+{
+    public enum STORAGE_PROPERTY_ID
+    {
+        StorageDeviceProperty = 0
+    }
+}
