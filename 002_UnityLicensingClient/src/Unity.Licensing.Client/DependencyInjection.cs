@@ -15,6 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Configuration;
+using Polly;
 using Unity.Licensing.Analytics;
 using Unity.Licensing.Client.Analytics;
 using Unity.Licensing.Client.Audit;
@@ -250,11 +251,10 @@ namespace Unity.Licensing.Client
         {
             var version = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
             var correlationId = ActivityTraceId.CreateRandom();
-            var userAgent = Environment.GetEnvironmentVariable("UNITY_LICENSING_USER_AGENT") ?? (Environment.GetEnvironmentVariable("UNITY_THISISABUILDMACHINE")?.Equals("1", StringComparison.OrdinalIgnoreCase) ?? false ? "CI.Unity.BuildMachine" : CommonUtils.GetProductAndVersionFromAssembly().Item1);
+            var userAgent = Environment.GetEnvironmentVariable("UNITY_LICENSING_USER_AGENT") ?? (Environment.GetEnvironmentVariable("UNITY_THISISABUILDMACHINE")?.Equals("1", StringComparison.OrdinalIgnoreCase) ?? false ? "CI.Unity.BuildMachine" : Unity.Licensing.Platform.CommonUtils.GetProductAndVersionFromAssembly().Item1);
 
             // Setup analytics 
-            services.AddSingleton<IOptOutStatusProvider>(
-                services.AddAnalytics(
+            services.AddAnalytics(
                     (builder, p) => builder
                         .WithSourceName("Licensing.Client")
                         .WithConfiguration(new ConfigurationBuilder()
@@ -293,7 +293,7 @@ namespace Unity.Licensing.Client
                             "licensing.client.entitlementGroupLoaded.v2",
                             "licensing.client.entitlementGrant.v2",
                         })
-                ),
+                ).AddSingleton<IOptOutStatusProvider>(
                 p => new OptOutStatusProvider(
                     p.GetService<ILogger<OptOutStatusProvider>>(),
                     p.GetRequiredService<IGenesisClientFactory>().CreateFromTokenCache()

@@ -23,5 +23,15 @@ public enum LicenseLeaseState
    /// <summary>
    /// The lease has been revoked and is no longer valid.
    /// </summary>
-   Revoked
+   Revoked,
+
+   /// <summary>
+   /// The lease is held and in use.
+   /// </summary>
+   Active,
+
+   /// <summary>
+   /// The lease is held and may be handed out.
+   /// </summary>
+   AvailableForLease
 }

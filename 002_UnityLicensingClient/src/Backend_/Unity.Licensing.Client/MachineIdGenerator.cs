@@ -23,7 +23,7 @@ namespace Unity.Licensing.Client
             }
 #pragma warning disable CA5350
             //Disaling CA5350 DoNotUseBrokenCryptographicAlgorithms : Weak hash algorithm currently used as part of Licensing Service protocol
-            return Convert.ToBase64String(CommonUtils.ComputeSHA1Hash(GetMachineIdPart1(ctx) + GetMachineIdPart2(ctx)));
+            return Convert.ToBase64String(Unity.Licensing.Infrastructure.CommonUtils.ComputeSHA1Hash(GetMachineIdPart1(ctx) + GetMachineIdPart2(ctx)));
 #pragma warning restore CA5350
         }
 

@@ -9,7 +9,6 @@ using EntitlementGroupsDetailsRequest = Unity.Licensing.Ipc.Messages.Entitlement
 using IEntitlementResolverProvider = Unity.Licensing.Client.Services.IEntitlementResolverProvider;
 using Unity.Licensing.Client.Services;
 using Unity.Licensing.EntitlementResolver;
-using Unity.Licensing.Client.Extentions;
 using ClientInfrastructure = Unity.Licensing.Infrastructure;
 using Unity.Licensing.Client.Services.Helpers;
 using Unity.Licensing.Infrastructure;

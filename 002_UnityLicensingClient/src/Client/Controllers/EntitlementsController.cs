@@ -5,7 +5,6 @@ using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.EntitlementResolver.License;
 using Unity.Licensing.Client;
 using Unity.Licensing.Client.Audit;
-using Unity.Licensing.Client.Extentions;
 using Unity.Licensing.Client.Analytics;
 using Unity.Licensing.Client.Services;
 using Unity.Licensing.Client.Services.Package;

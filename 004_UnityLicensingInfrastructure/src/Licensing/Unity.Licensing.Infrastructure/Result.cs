@@ -31,9 +31,9 @@ namespace Unity.Licensing.Infrastructure
             return new Result<T>(value, false, message);
         }
 
-        public static Result<T> Ok<T>(T value)
+        public static ResultWithCode<T> Ok<T>(T value)
         {
-            return new Result<T>(value, true, string.Empty);
+            return new ResultWithCode<T>(value, true, 200, string.Empty);
         }
 
         public static ResultWithCode From<T>(ResultWithCode<T> result)

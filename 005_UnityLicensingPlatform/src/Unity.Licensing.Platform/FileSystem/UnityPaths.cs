@@ -26,12 +26,12 @@ namespace Unity.Licensing.Platform.FileSystem
             get
             {
                 if (OperatingSystem.IsWindows())
-                    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Unity");
+                    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Unity");
 
                 if (OperatingSystem.IsMacOS())
-                    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Unity");
+                    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), "Library", "Unity");
 
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "Unity");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "unity3d", "Unity");
             }
         }
 
@@ -45,12 +45,12 @@ namespace Unity.Licensing.Platform.FileSystem
             get
             {
                 if (OperatingSystem.IsWindows())
-                    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Unity");
+                    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Unity");
 
                 if (OperatingSystem.IsMacOS())
                     return Path.Combine("/Library", "Application Support", "Unity");
 
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "unity3d", "Unity");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "unity3d", "Unity");
             }
         }
 
@@ -58,7 +58,7 @@ namespace Unity.Licensing.Platform.FileSystem
 
         public static string LogfileDirectory =>
             OperatingSystem.IsMacOS()
-                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Logs", "Unity")
+                ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), "Library", "Logs", "Unity")
                 : UnityUserDirectory;
 
         public static string ServicesConfigurationFile => Path.Combine(UnityCommonDirectory, k_ConfigFolderName, k_ServicesConfigurationFileName);

@@ -16,7 +16,7 @@ namespace Unity.Licensing.Client
     {
         static async Task<int> Main(string[] args)
         {
-            var logger = NullLogger<Program>.Instance;
+            ILogger<Program> logger = NullLogger<Program>.Instance;
             try
             {
                 var parsedOptions = Parser.Default.ParseArguments<Options>(args);

@@ -24,7 +24,7 @@ namespace Unity.Licensing.Client.Services
         /// <typeparam name="TRequest">The request type to serialize</typeparam>
         /// <param name="request">The request value</param>
         /// <returns>The properly configured http request content.</returns>
-        public static HttpContent CreateJsonRequestContent<TRequest>(TRequest request)
+        public static HttpContent CreateJsonRequestContent<TRequest>(this TRequest request)
         {
             return new StringContent(JsonConvert.SerializeObject(request, k_JsonSettings), Encoding.UTF8, k_ApplicationJsonContentType);
         }

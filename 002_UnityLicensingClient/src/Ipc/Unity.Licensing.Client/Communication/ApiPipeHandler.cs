@@ -5,6 +5,7 @@ using System.Text;
 using Microsoft.Extensions.Logging;
 
 using Unity.Licensing.Client.Analytics;
+using AnalyticEvents = Unity.Licensing.Client.Analytics.AnalyticEvents;
 using Unity.Licensing.Client.Communication.Controllers;
 using Unity.Licensing.Ipc;
 using Unity.Licensing.Ipc.Messages;

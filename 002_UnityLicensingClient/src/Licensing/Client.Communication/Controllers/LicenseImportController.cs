@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using Unity.Licensing.Client.Services;
 using Unity.Licensing.Client.Services.Helpers;
-using Unity.Licensing.Client.Utils;
 using Unity.Licensing.EntitlementContext;
 using Unity.Licensing.EntitlementResolver;
 using Unity.Licensing.Ipc.Messages;

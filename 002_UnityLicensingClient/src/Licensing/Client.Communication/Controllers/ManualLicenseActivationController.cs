@@ -1,7 +1,6 @@
 using System.Net;
 using Microsoft.Extensions.Logging;
 using Unity.Licensing.Client.Services.LicenseActivation;
-using Unity.Licensing.Client.Utils;
 using Unity.Licensing.Infrastructure;
 using Unity.Licensing.Ipc;
 using Unity.Licensing.Ipc.Messages;

@@ -5,6 +5,7 @@ using System.Threading;
 
 namespace Unity.Licensing.Client.Services.Analytics
 {
+    using Infrastructure = Unity.Licensing.Infrastructure;
     /// <inheritdoc cref="IOptOutConfigPeriodicUpdateService"/>
     public sealed class OptOutConfigPeriodicUpdateService : IOptOutConfigPeriodicUpdateService, IDisposable
     {

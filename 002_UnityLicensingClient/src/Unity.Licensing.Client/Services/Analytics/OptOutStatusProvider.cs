@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 
 namespace Unity.Licensing.Client.Services.Analytics
 {
+    using Infrastructure = Unity.Licensing.Infrastructure;
     /// <inheritdoc cref="IOptOutStatusProvider"/>
     public class OptOutStatusProvider : IOptOutStatusProvider
     {

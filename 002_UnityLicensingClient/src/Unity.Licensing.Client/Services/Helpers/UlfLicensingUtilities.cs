@@ -32,7 +32,7 @@ namespace Unity.Licensing.Client.Services.Helpers
             if (!context.TryGetValue("EnvironmentUser", out var environmentUser))
                 environmentUser = string.Empty;
 
-            runtimeInfo ??= RuntimeInfo;
+            runtimeInfo ??= PlatformHelper.RuntimeInfo;
 
             var ulf = new UlfLicenseXml()
             {

@@ -1,0 +1,20 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Unity.Licensing.Client.Communication
+{
+    /// <summary>
+    /// Serves one connected pipe client.
+    /// </summary>
+    public interface IPipeHandler : IDisposable
+    {
+        IPipeContext PipeContext { get; }
+
+        Task StartAcceptRequests(CancellationToken cancellationToken = default);
+
+        void SendMessage(byte[] responseBuffer, int offset = 0, int? count = null);
+
+        Task SendMessageAsync(byte[] messageBytes, int offset = 0, int? count = null);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Unity.Licensing.Client.Services;
+
+/// <inheritdoc cref="ILicenseLoader"/>
+public class LicenseLoader : ILicenseLoader
+{
+}
