@@ -37,6 +37,7 @@ namespace Unity.Licensing.Client
                 }
 
                 var options = parsed.Value;
+                options.Args = args;
 
                 var output = Console.Out;
 

@@ -41,7 +41,7 @@ namespace Unity.Licensing.Client.Configuration
 
         public async Task<(bool, JObject)> TryDownloadRemoteConfigurationAsync(Uri serviceConfigBaseUri, string currentEnvironment, CancellationToken cancellationToken)
         {
-            var serviceConfigUri = new Uri(serviceConfigBaseUri, $"{Uri.UnescapeDataString(serviceConfigBaseUri.AbsolutePath)}/{currentEnvironment}");
+            var serviceConfigUri = new Uri(serviceConfigBaseUri, $"{Uri.UnescapeDataString(serviceConfigBaseUri.AbsolutePath).TrimEnd('/')}/{currentEnvironment}");
             try
             {
                 var result = await GetStringContentAsync(serviceConfigUri, cancellationToken);

@@ -1,0 +1,101 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Unity.Licensing.Client.Tests.Client
+{
+    /// <summary>
+    /// Runs the built client (Unity.Licensing.Client.dll) as a child process with its own HOME; optionally starts the
+    /// licensing server stand-in on a free 127.0.0.1 port and points the user services-config at it.
+    /// </summary>
+    internal sealed class ClientProcess : IDisposable
+    {
+        private readonly Process m_Server;
+
+        public ClientProcess(bool withLicensingServer = true)
+        {
+            if (!withLicensingServer)
+            {
+                return;
+            }
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            m_Server = Start("LicensingServer.dll", port.ToString());
+            if (m_Server.StandardOutput.ReadLine() == null)
+            {
+                throw new InvalidOperationException($"The licensing server stand-in did not start on port {port}: {m_Server.StandardError.ReadToEnd()}");
+            }
+
+            var url = $"http://127.0.0.1:{port}";
+            WriteConfig(UserConfigFolder, $"\"licensingServiceBaseUrl\":\"{url}\",\"servicesConfigBaseUrl\":\"{url}\",\"packageAccessControlListBaseUrl\":\"{url}\",\"genesisBaseUrl\":\"{url}\"");
+        }
+
+        public string Home { get; } = Directory.CreateTempSubdirectory("ulc-cli-").FullName;
+
+        // UnityPaths on Linux: user folder ~/.config/unity3d/Unity, common folder ~/.local/share/unity3d/Unity
+        public string UserConfigFolder => Path.Combine(Home, ".config", "unity3d", "Unity", "config");
+        public string CommonConfigFolder => Path.Combine(Home, ".local", "share", "unity3d", "Unity", "config");
+
+        public void WriteConfig(string folder, string jsonMembers)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "services-config.json"), "{" + jsonMembers + "}");
+        }
+
+        public (int ExitCode, string Output) Run(params string[] args)
+        {
+            using var process = Start("Unity.Licensing.Client.dll", args);
+            var output = process.StandardOutput.ReadToEndAsync();
+            var error = process.StandardError.ReadToEndAsync();
+            if (!process.WaitForExit(60_000))
+            {
+                process.Kill(true);
+                throw new TimeoutException($"Unity.Licensing.Client {string.Join(" ", args)} did not exit within 60 s");
+            }
+
+            return (process.ExitCode, output.Result + error.Result);
+        }
+
+        private Process Start(string dll, params string[] args)
+        {
+            var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                WorkingDirectory = Home,
+            };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
+            foreach (var arg in args)
+            {
+                info.ArgumentList.Add(arg);
+            }
+
+            info.Environment["HOME"] = Home;
+            info.Environment.Remove("XDG_CONFIG_HOME");
+            info.Environment.Remove("XDG_DATA_HOME");
+            return Process.Start(info);
+        }
+
+        public void Dispose()
+        {
+            if (m_Server != null)
+            {
+                m_Server.Kill(true);
+                m_Server.WaitForExit();
+                m_Server.Dispose();
+            }
+
+            try
+            {
+                Directory.Delete(Home, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
