@@ -30,9 +30,14 @@ namespace Unity.Licensing.Client.Tests.Client
                 throw new InvalidOperationException($"The licensing server stand-in did not start on port {port}: {m_Server.StandardError.ReadToEnd()}");
             }
 
-            var url = $"http://127.0.0.1:{port}";
-            WriteConfig(UserConfigFolder, $"\"licensingServiceBaseUrl\":\"{url}\",\"servicesConfigBaseUrl\":\"{url}\",\"packageAccessControlListBaseUrl\":\"{url}\",\"genesisBaseUrl\":\"{url}\"");
+            Url = $"http://127.0.0.1:{port}";
+            WriteConfig(UserConfigFolder, $"\"licensingServiceBaseUrl\":\"{Url}\",\"servicesConfigBaseUrl\":\"{Url}\",\"packageAccessControlListBaseUrl\":\"{Url}\",\"genesisBaseUrl\":\"{Url}\"");
         }
+
+        /// <summary>
+        /// Base URL of the licensing server stand-in (null without it).
+        /// </summary>
+        public string Url { get; }
 
         public string Home { get; } = Directory.CreateTempSubdirectory("ulc-cli-").FullName;
 
@@ -58,6 +63,29 @@ namespace Unity.Licensing.Client.Tests.Client
             }
 
             return (process.ExitCode, output.Result + error.Result);
+        }
+
+        /// <summary>
+        /// Starts the client in the background and returns once it prints "Waiting for clients to connect on".
+        /// </summary>
+        public Process StartServer(params string[] args)
+        {
+            var process = Start("Unity.Licensing.Client.dll", args);
+            var ready = Task.Run(() =>
+            {
+                string line;
+                while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("Waiting for clients to connect on"))
+                {
+                }
+                return line != null;
+            });
+            if (!ready.Wait(60_000) || !ready.Result)
+            {
+                process.Kill(true);
+                throw new InvalidOperationException($"The client server did not start: {process.StandardError.ReadToEnd()}");
+            }
+
+            return process;
         }
 
         private Process Start(string dll, params string[] args)

@@ -26,17 +26,13 @@ public class UlfLicenseXmlSchemaValidator
 
     /// <exception cref="XmlSchemaValidationException">The document does not match the schema.</exception>
     /// <exception cref="InvalidDataException">The signature is missing or does not verify against the certificate.</exception>
+    /// <remarks>The signature is always checked: there is no unsigned mode, whatever <paramref name="requireSignature"/> says.</remarks>
     public void Validate(XmlDocument document, bool requireSignature, bool validateSchema)
     {
         if (validateSchema)
         {
             document.Schemas = s_Schemas.Value;
             document.Validate(null);
-        }
-
-        if (!requireSignature)
-        {
-            return;
         }
 
         var signatures = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
