@@ -39,8 +39,8 @@ while (true)
         await response.OutputStream.WriteAsync(body);
         response.Close();
     }
-    catch (Exception e) when (e is HttpListenerException or IOException)
+    catch (Exception e) when (e is HttpListenerException or IOException or ObjectDisposedException)
     {
-        // the caller went away before the answer was written
+        // the caller went away, or HttpListener already answered a malformed request itself (e.g. 411)
     }
 }
