@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using JetBrains.Annotations;
 
 namespace Unity.Licensing.EntitlementResolver.Ulf;
@@ -8,32 +6,14 @@ namespace Unity.Licensing.EntitlementResolver.Ulf;
 /// Resolves the entitlement group of the ULF licence, if there is one.
 /// </summary>
 [PublicAPI]
-public class UlfLicenseResolver : IResolver
+public class UlfLicenseResolver : ManualResolver
 {
-    private readonly IContextValidator m_ContextValidator;
-    private readonly List<IEntitlementGroup> m_EntitlementGroups = new();
-
     public UlfLicenseResolver(UlfLicense license, IContextValidator contextValidator)
+        : base(contextValidator)
     {
-        m_ContextValidator = contextValidator;
         if (license != null)
         {
-            m_EntitlementGroups.Add(new UlfLicenseEntitlementGroup(license));
+            AddEntitlementGroup(new UlfLicenseEntitlementGroup(license));
         }
-    }
-
-    public bool HasEntitlementGroups()
-    {
-        return m_EntitlementGroups.Count != 0;
-    }
-
-    public IEnumerable<IEntitlementGroup> GetAllEntitlementGroups()
-    {
-        return m_EntitlementGroups;
-    }
-
-    public IEnumerable<IEntitlementGroup> GetAllEntitlementGroupsValidInContext()
-    {
-        return m_EntitlementGroups.Where(group => m_ContextValidator.IsValidInContext(group));
     }
 }
