@@ -104,6 +104,22 @@ namespace Unity.Licensing.Client.Tests.Client
         }
 
         [Fact]
+        public void PackagesDownloadAcl_WritesTheLocalList_ThatShowAclThenLists()
+        {
+            using var client = new ClientProcess();
+            client.ServeDownloads();
+
+            var download = client.Run("--packages-download-acl");
+            var show = client.Run("--packages-show-acl");
+
+            Assert.Equal((int)ExitCode.Success, download.ExitCode);
+            Assert.Contains("com.unity.sample.downloaded-package", download.Output);
+            Assert.True(File.Exists(Path.Combine(client.Home, ".config", "unity3d", "Unity", "licenses", "packages", "packageAccessControlList.xml")));
+            Assert.Equal((int)ExitCode.Success, show.ExitCode);
+            Assert.Contains("LicensedPackages in local package access control list:\ncom.unity.sample.downloaded-package", show.Output.Replace("\r", ""));
+        }
+
+        [Fact]
         public void SyncEntitlements_RefusedByTheServer_Fails()
         {
             using var client = new ClientProcess();

@@ -6,7 +6,8 @@ namespace Unity.Licensing.Client.Tests.Client
 {
     /// <summary>
     /// Runs the built client (Unity.Licensing.Client.dll) as a child process with its own HOME; optionally starts the
-    /// licensing server stand-in on a free 127.0.0.1 port and points the user services-config at it.
+    /// licensing server stand-in on a free 127.0.0.1 port, serving the files of <see cref="ServedFolder"/>, and points the user
+    /// services-config at it.
     /// </summary>
     internal sealed class ClientProcess : IDisposable
     {
@@ -24,7 +25,7 @@ namespace Unity.Licensing.Client.Tests.Client
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            m_Server = Start("LicensingServer.dll", port.ToString());
+            m_Server = Start("LicensingServer.dll", port.ToString(), ServedFolder);
             if (m_Server.StandardOutput.ReadLine() == null)
             {
                 throw new InvalidOperationException($"The licensing server stand-in did not start on port {port}: {m_Server.StandardError.ReadToEnd()}");
@@ -41,6 +42,11 @@ namespace Unity.Licensing.Client.Tests.Client
 
         public string Home { get; } = Directory.CreateTempSubdirectory("ulc-cli-").FullName;
 
+        /// <summary>
+        /// The stand-in's download folder (empty until <see cref="ServeDownloads"/>): <c>/production</c> and <c>/production.xml</c>.
+        /// </summary>
+        public string ServedFolder => Path.Combine(Home, "served");
+
         // UnityPaths on Linux: user folder ~/.config/unity3d/Unity, common folder ~/.local/share/unity3d/Unity
         public string UserConfigFolder => Path.Combine(Home, ".config", "unity3d", "Unity", "config");
         public string CommonConfigFolder => Path.Combine(Home, ".local", "share", "unity3d", "Unity", "config");
@@ -49,6 +55,17 @@ namespace Unity.Licensing.Client.Tests.Client
         {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "services-config.json"), "{" + jsonMembers + "}");
+        }
+
+        /// <summary>
+        /// Serves a production services-config and a PACL (revision 2, above the bundled one) listing <c>com.unity.sample.downloaded-package</c>.
+        /// </summary>
+        public void ServeDownloads()
+        {
+            Directory.CreateDirectory(ServedFolder);
+            File.WriteAllText(Path.Combine(ServedFolder, "production"), "{\"packageAccessControlListUpdateIntervalHours\":2}");
+            File.WriteAllText(Path.Combine(ServedFolder, "production.xml"), "<PackageAccessControlList><Revision>2</Revision><Version>1.0</Version>"
+                + "<Expiration>2036-01-01T00:00:00Z</Expiration><LicensedPackages><Package Id=\"com.unity.sample.downloaded-package\" /></LicensedPackages></PackageAccessControlList>");
         }
 
         public (int ExitCode, string Output) Run(params string[] args)

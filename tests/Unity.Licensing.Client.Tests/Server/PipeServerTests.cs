@@ -37,5 +37,39 @@ namespace Unity.Licensing.Client.Tests.Server
             Assert.Equal((int)ExitCode.Success, server.ExitCode);
             Assert.Contains("Shut down.", server.StandardOutput.ReadToEnd());
         }
+
+        [Fact]
+        public void Server_BackgroundWork_DownloadsTheServicesConfigAndThePacl()
+        {
+            using var client = new ClientProcess();
+            client.WriteConfig(client.UserConfigFolder, ServerFixture.Config(client.Url, 0));
+            client.ServeDownloads();
+            var cachedConfig = Path.Combine(client.UserConfigFolder, "services-config.production.json");
+            var localPacl = Path.Combine(client.Home, ".config", "unity3d", "Unity", "licenses", "packages", "packageAccessControlList.xml");
+
+            using var server = client.StartServer("--namedPipe", ServerFixture.NewPipeName());
+            try
+            {
+                Assert.True(SpinWait.SpinUntil(() => Holds(cachedConfig, "packageAccessControlListUpdateIntervalHours")
+                    && Holds(localPacl, "com.unity.sample.downloaded-package"), 30_000), "the config and the PACL were not downloaded");
+            }
+            finally
+            {
+                server.Kill(true);
+                server.WaitForExit();
+            }
+
+            static bool Holds(string path, string text)
+            {
+                try
+                {
+                    return File.ReadAllText(path).Contains(text);
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
+            }
+        }
     }
 }
