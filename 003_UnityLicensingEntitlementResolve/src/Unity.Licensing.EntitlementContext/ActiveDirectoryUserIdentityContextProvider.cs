@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace Unity.Licensing.EntitlementContext;
 
 /// <summary>
-/// Gives the Active Directory user principal name of the Windows user: key <c>ActiveDirectoryUser</c>.
+/// Gives the Active Directory user principal name of the Windows user: key <c>ActiveDirectoryUser</c> (Windows only; its creator checks).
 /// It asks Windows on each read; wrap it with <see cref="ContextProviderExtensions.WithCaching"/>.
 /// </summary>
 public class ActiveDirectoryUserIdentityContextProvider : IContextProvider
@@ -43,11 +43,6 @@ public class ActiveDirectoryUserIdentityContextProvider : IContextProvider
 
     private string GetUserPrincipalName()
     {
-        if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-        {
-            return null;
-        }
-
         var size = 1024u;
         var name = new StringBuilder((int)size);
         if (GetUserNameEx(k_NameUserPrincipal, name, ref size))

@@ -27,7 +27,7 @@ namespace Unity.Licensing.Platform
             [DllImport(k_CoreFoundationLibrary)]
             private static extern IntPtr CFStringGetLength(SafeCFHandle value);
 
-            [DllImport(k_CoreFoundationLibrary)]
+            [DllImport(k_CoreFoundationLibrary, CharSet = CharSet.Unicode)]
             private static extern void CFStringGetCharacters(SafeCFHandle value, CFRange range, [Out] char[] buffer);
 
             [DllImport(k_CoreFoundationLibrary)]

@@ -13,9 +13,6 @@ namespace Unity.Licensing.Platform
         // Where .NET puts a named pipe (a Unix domain socket) whose name is not an absolute path
         private const string k_UnixPipePrefix = "CoreFxPipe_";
 
-        // Well-known SID of the local Administrators group
-        private const string k_AdministratorsSid = "*S-1-5-32-544";
-
         public static IRuntimeInfo RuntimeInfo { get; } = new RuntimeInfo();
 
         /// <summary>
@@ -47,7 +44,7 @@ namespace Unity.Licensing.Platform
         }
 
         /// <summary>
-        /// Hands the ownership of a directory the client created over to the administrators (Windows only).
+        /// Drops the administrators' ownership of a directory the client created: the current user becomes its owner (Windows only).
         /// </summary>
         /// <returns>The exit code of the ownership change, <c>null</c> where no change is made (Linux, macOS).</returns>
         public static int? DropDirectoryOwnership(string dir)
@@ -62,7 +59,7 @@ namespace Unity.Licensing.Platform
             };
             startInfo.ArgumentList.Add(dir);
             startInfo.ArgumentList.Add("/setowner");
-            startInfo.ArgumentList.Add(k_AdministratorsSid);
+            startInfo.ArgumentList.Add(Environment.UserDomainName + "\\" + Environment.UserName);
             startInfo.ArgumentList.Add("/T");
             startInfo.ArgumentList.Add("/C");
             startInfo.ArgumentList.Add("/Q");

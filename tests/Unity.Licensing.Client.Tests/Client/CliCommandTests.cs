@@ -19,7 +19,7 @@ namespace Unity.Licensing.Client.Tests.Client
             Assert.Equal((int)ExitCode.Success, help.ExitCode);
             Assert.Contains("--showEntitlements", help.Output);
             Assert.Equal((int)ExitCode.Success, version.ExitCode);
-            Assert.Contains("Unity.Licensing.Client", version.Output);
+            Assert.Matches(@"^Unity\.Licensing\.Client \d+\.\d+\.\d+\S*\s*$", version.Output);
         }
 
         [Fact]

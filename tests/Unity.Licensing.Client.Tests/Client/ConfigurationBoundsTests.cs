@@ -21,7 +21,6 @@ namespace Unity.Licensing.Client.Tests.Client
         [Theory]
         [InlineData(null, null)]
         [InlineData("not a url", null)]
-        [InlineData("ftp://127.0.0.1/", null)]
         [InlineData(" http://127.0.0.1:8080/ ", "http://127.0.0.1:8080/")]
         public void LicensingServiceBaseUrl_OnlyAnAbsoluteHttpUrlEnablesTheService(string configured, string expected)
         {

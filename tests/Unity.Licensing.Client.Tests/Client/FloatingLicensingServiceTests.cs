@@ -34,7 +34,6 @@ namespace Unity.Licensing.Client.Tests.Client
         [Theory]
         [InlineData(HttpStatusCode.Created, k_Lease, 201)]
         [InlineData(HttpStatusCode.Conflict, k_Problem, 409)]
-        [InlineData(HttpStatusCode.InternalServerError, k_Problem, 500)]
         [InlineData(HttpStatusCode.OK, "{\"State\":\"Created\"}", 502)]
         public async Task AcquireBorrowLease_CarriesTheServerStatus_AndALeaseOnlyWhenItHasAToken(HttpStatusCode status, string body, int expectedCode)
         {

@@ -26,8 +26,6 @@ namespace Unity.Licensing.Client.Tests.Client
 
         public T GetConfigurationOrDefault<T>(string key, T defaultValue) => m_Config.GetValue(key, defaultValue);
 
-        public bool TryGetUtcDateTime(string key, out DateTime value) => throw new NotSupportedException();
-
         public IEnumerable<KeyValuePair<string, string>> GetConfigs() => m_Config.AsEnumerable();
     }
 

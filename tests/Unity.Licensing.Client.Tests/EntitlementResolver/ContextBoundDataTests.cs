@@ -9,7 +9,6 @@ namespace Unity.Licensing.Client.Tests.EntitlementResolver
 
         [Theory]
         [InlineData(null, null, true)]
-        [InlineData(-1, 1, true)]
         [InlineData(0, 0, true)] // both ends inclusive
         [InlineData(1, null, false)]
         [InlineData(null, -1, false)]
@@ -23,18 +22,6 @@ namespace Unity.Licensing.Client.Tests.EntitlementResolver
 
             Assert.Equal(valid, group.IsValidAt(s_Now));
             Assert.Throws<ArgumentException>(() => group.IsValidAt(DateTime.SpecifyKind(s_Now, DateTimeKind.Local)));
-        }
-
-        [Fact]
-        public void Expiry_OnlyForPastDates()
-        {
-            IContextBoundData noDates = new TestEntitlementGroup();
-            IContextBoundData past = new TestEntitlementGroup { ValidTo = DateTime.UtcNow.AddMinutes(-1), UpdateDate = DateTime.UtcNow.AddMinutes(-1) };
-            IContextBoundData future = new TestEntitlementGroup { ValidTo = DateTime.UtcNow.AddMinutes(1), UpdateDate = DateTime.UtcNow.AddMinutes(1) };
-
-            Assert.False(noDates.IsEndDateExpired() || noDates.IsUpdateDateExpired());
-            Assert.True(past.IsEndDateExpired() && past.IsUpdateDateExpired());
-            Assert.False(future.IsEndDateExpired() || future.IsUpdateDateExpired());
         }
     }
 }

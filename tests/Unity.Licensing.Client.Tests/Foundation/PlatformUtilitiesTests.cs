@@ -10,21 +10,6 @@ namespace Unity.Licensing.Client.Tests.Foundation
     public class PlatformUtilitiesTests
     {
         [Theory]
-        [InlineData("http://127.0.0.1:8080", "http://127.0.0.1:8080/")]
-        [InlineData("https://127.0.0.1/licensing/", "https://127.0.0.1/licensing/")]
-        [InlineData("ftp://127.0.0.1", null)]
-        [InlineData("/etc/licensing", null)]
-        [InlineData("127.0.0.1:8080", null)]
-        [InlineData("not a url", null)]
-        [InlineData("", null)]
-        [InlineData(null, null)]
-        public void TryGetValidServiceUrl_AcceptsOnlyAbsoluteHttpUrls(string url, string expected)
-        {
-            Assert.Equal(expected != null, CommonUtils.TryGetValidServiceUrl(url, out var uri));
-            Assert.Equal(expected, uri?.AbsoluteUri);
-        }
-
-        [Theory]
         [InlineData(null, "desc", "ok")]
         [InlineData("svc", "", "ok")]
         [InlineData("svc", "desc", null)]

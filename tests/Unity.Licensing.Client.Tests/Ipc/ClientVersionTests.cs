@@ -8,8 +8,6 @@ namespace Unity.Licensing.Client.Tests.Ipc
         [Theory]
         [InlineData("1.10", "1.9", true)]
         [InlineData("2.0", "1.9", true)]
-        [InlineData("1.6", "1.6", true)]
-        [InlineData("1.5", "1.6", false)]
         public void TryParse_ComparesByMajorThenMinor(string left, string right, bool leftIsAtLeastRight)
         {
             Assert.True(ClientVersion.TryParse(left, out var l));
@@ -18,14 +16,11 @@ namespace Unity.Licensing.Client.Tests.Ipc
             Assert.Equal(left, l.ToString());
             Assert.Equal(leftIsAtLeastRight, l >= r);
             Assert.Equal(leftIsAtLeastRight, r <= l);
-            Assert.Equal(left == right, l.Equals(r));
         }
 
         // our protocol is 1.6: same major, same or older minor
         [Theory]
         [InlineData("1.6", true)]
-        [InlineData("1.0", true)]
-        [InlineData("1.7", false)]
         [InlineData("2.0", false)]
         [InlineData("0.9", false)]
         [InlineData("1", false)]

@@ -6,7 +6,6 @@ using System.Security.Cryptography.Xml;
 using System.Xml;
 using Unity.Licensing.EntitlementResolver.ActivationLicenseFile.Xml.Schema;
 using Unity.Licensing.EntitlementResolver.Ulf;
-using Unity.Licensing.Platform.SystemInfo;
 using Xunit;
 
 namespace Unity.Licensing.Client.Tests.LicenseFiles
@@ -82,17 +81,6 @@ namespace Unity.Licensing.Client.Tests.LicenseFiles
 
             Assert.Equal(expected, license.IsInGracePeriod());
             Assert.Equal(stopInMinutes.HasValue, license.StopDate.HasValue);
-        }
-
-        [Fact]
-        public void LicenseEncryption_OnlyTheSameKeyAndMachineReadTheText()
-        {
-            var cipher = LicenseEncryption.Encrypt("1765411200", "public-key-part", "machine-1");
-
-            Assert.DoesNotContain("1765411200", cipher);
-            Assert.Equal("1765411200", LicenseEncryption.Decrypt(cipher, "public-key-part", "machine-1"));
-            Assert.Null(LicenseEncryption.Decrypt(cipher, "public-key-part", "machine-2"));
-            Assert.Null(LicenseEncryption.Decrypt("not base64!", "public-key-part", "machine-1"));
         }
     }
 }

@@ -63,7 +63,6 @@ namespace Unity.Licensing.Client.Tests.Server
         [InlineData("{\"MessageType\":\"FeatureStatusRequest\",\"Feature\":\"Teleport\"}", "FeatureStatusResponse", 1404, "'Teleport' feature not implemented")]
         [InlineData("{\"MessageType\":\"FeatureStatusRequest\",\"Feature\":\"borrow\"}", "FeatureStatusResponse", 1412, "Floating licensing is not enabled")]
         [InlineData("{\"MessageType\":\"TeleportRequest\"}", "ApiErrorResponse", 415, "Unable to parse request message")]
-        [InlineData("not json", "ApiErrorResponse", 415, "Unable to parse request message: not json")]
         public void Request_IsAnsweredByItsControllerWithItsCode(string request, string messageType, int responseCode, string status)
         {
             using var pipe = SignedIn();

@@ -132,7 +132,7 @@ namespace Unity.Licensing.Client.Tests.Server
         }
 
         public Task StartAcceptRequests(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public void SendMessage(byte[] responseBuffer, int offset = 0, int? count = null) => throw new NotSupportedException();
+
         public void Dispose()
         {
         }

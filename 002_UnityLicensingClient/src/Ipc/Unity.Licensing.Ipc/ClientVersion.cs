@@ -50,10 +50,6 @@ namespace Unity.Licensing.Ipc
             return left.Major != right.Major ? left.Major.CompareTo(right.Major) : left.Minor.CompareTo(right.Minor);
         }
 
-        public override bool Equals(object obj) => obj is ClientVersion other && other.Major == Major && other.Minor == Minor;
-
-        public override int GetHashCode() => System.HashCode.Combine(Major, Minor);
-
         public override string ToString() => $"{Major}.{Minor}";
     }
 }

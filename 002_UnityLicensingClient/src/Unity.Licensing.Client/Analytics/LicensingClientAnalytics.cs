@@ -54,7 +54,7 @@ namespace Unity.Licensing.Client.Analytics
         {
             AnalyticService.SendEvent(k_ClientStartedName, new Dictionary<string, object>
             {
-                ["options"] = string.Join(" ", (args ?? Enumerable.Empty<string>()).Where(arg => arg.StartsWith("-"))),
+                ["options"] = string.Join(" ", (args ?? Enumerable.Empty<string>()).Where(arg => arg.StartsWith("-")).Select(arg => arg.Split('=')[0])),
                 ["configs"] = string.Join(", ", (configs ?? Enumerable.Empty<KeyValuePair<string, string>>()).Select(config => config.Key + "=" + config.Value)),
             });
         }

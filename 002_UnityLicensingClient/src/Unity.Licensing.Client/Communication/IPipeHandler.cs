@@ -13,8 +13,6 @@ namespace Unity.Licensing.Client.Communication
 
         Task StartAcceptRequests(CancellationToken cancellationToken = default);
 
-        void SendMessage(byte[] responseBuffer, int offset = 0, int? count = null);
-
         Task SendMessageAsync(byte[] messageBytes, int offset = 0, int? count = null);
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 
 namespace Unity.Licensing.Client.Configuration
@@ -11,8 +10,6 @@ namespace Unity.Licensing.Client.Configuration
         bool TryGetConfiguration<T>(string key, out T value);
 
         T GetConfigurationOrDefault<T>(string key, T defaultValue);
-
-        bool TryGetUtcDateTime(string key, out DateTime value);
 
         IEnumerable<KeyValuePair<string, string>> GetConfigs();
     }

@@ -112,6 +112,7 @@ internal static class LinuxSystemInformation
         }
         catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
         {
+            // an unreadable file gives no value, like a missing one
         }
 
         return null;

@@ -84,7 +84,7 @@ public class UnityLicense
     private static void VerifySignature(XmlDocument document, X509Certificate2 certificate, string path)
     {
         var signatures = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-        if (signatures.Count != 1 || signatures[0]!.ParentNode != document.DocumentElement)
+        if (signatures.Count != 1 || signatures[0].ParentNode != document.DocumentElement)
         {
             throw new InvalidDataException($"License file {path} must hold exactly one signature, under its root element");
         }
@@ -93,7 +93,7 @@ public class UnityLicense
         try
         {
             signedXml.LoadXml((XmlElement)signatures[0]);
-            if (signedXml.SignedInfo.References.Count != 1 || ((Reference)signedXml.SignedInfo.References[0]!).Uri != string.Empty)
+            if (signedXml.SignedInfo.References.Count != 1 || ((Reference)signedXml.SignedInfo.References[0]).Uri != string.Empty)
             {
                 throw new InvalidDataException($"License file {path} signature must cover the whole document");
             }

@@ -6,7 +6,6 @@ namespace Unity.Licensing.Platform.Windows
     [Flags]
     public enum EFileShare : uint
     {
-        None = 0,
         Read = 0x1,
         Write = 0x2
     }
