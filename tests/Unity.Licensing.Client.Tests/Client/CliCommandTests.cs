@@ -114,7 +114,7 @@ namespace Unity.Licensing.Client.Tests.Client
 
             Assert.Equal((int)ExitCode.Success, download.ExitCode);
             Assert.Contains("com.unity.sample.downloaded-package", download.Output);
-            Assert.True(File.Exists(Path.Combine(client.Home, ".config", "unity3d", "Unity", "licenses", "packages", "packageAccessControlList.xml")));
+            Assert.True(File.Exists(client.LocalPaclFile));
             Assert.Equal((int)ExitCode.Success, show.ExitCode);
             Assert.Contains("LicensedPackages in local package access control list:\ncom.unity.sample.downloaded-package", show.Output.Replace("\r", ""));
         }

@@ -50,6 +50,7 @@ namespace Unity.Licensing.Client.Tests.Client
         // UnityPaths on Linux: user folder ~/.config/unity3d/Unity, common folder ~/.local/share/unity3d/Unity
         public string UserConfigFolder => Path.Combine(Home, ".config", "unity3d", "Unity", "config");
         public string CommonConfigFolder => Path.Combine(Home, ".local", "share", "unity3d", "Unity", "config");
+        public string LocalPaclFile => Path.Combine(Home, ".config", "unity3d", "Unity", "licenses", "packages", "packageAccessControlList.xml");
 
         public void WriteConfig(string folder, string jsonMembers)
         {

@@ -45,13 +45,12 @@ namespace Unity.Licensing.Client.Tests.Server
             client.WriteConfig(client.UserConfigFolder, ServerFixture.Config(client.Url, 0));
             client.ServeDownloads();
             var cachedConfig = Path.Combine(client.UserConfigFolder, "services-config.production.json");
-            var localPacl = Path.Combine(client.Home, ".config", "unity3d", "Unity", "licenses", "packages", "packageAccessControlList.xml");
 
             using var server = client.StartServer("--namedPipe", ServerFixture.NewPipeName());
             try
             {
                 Assert.True(SpinWait.SpinUntil(() => Holds(cachedConfig, "packageAccessControlListUpdateIntervalHours")
-                    && Holds(localPacl, "com.unity.sample.downloaded-package"), 30_000), "the config and the PACL were not downloaded");
+                    && Holds(client.LocalPaclFile, "com.unity.sample.downloaded-package"), 30_000), "the config and the PACL were not downloaded");
             }
             finally
             {
