@@ -32,16 +32,19 @@ internal class Scheduler : IDisposable
 
     private void Schedule(TimeSpan dueTime)
     {
-        // Do not reschedule execution any more
-        if (dueTime == Never)
+        lock (m_Timer)
         {
-            m_Timer.Dispose();
-            m_Disposed = true;
-            return;
-        }
-        if (!m_Disposed)
-        {
-            m_Timer.Change(dueTime, Timeout.InfiniteTimeSpan);
+            // Do not reschedule execution any more
+            if (dueTime == Never)
+            {
+                m_Timer.Dispose();
+                m_Disposed = true;
+                return;
+            }
+            if (!m_Disposed)
+            {
+                m_Timer.Change(dueTime, Timeout.InfiniteTimeSpan);
+            }
         }
     }
 
@@ -64,10 +67,13 @@ internal class Scheduler : IDisposable
 
     public void Dispose()
     {
-        if (!m_Disposed)
+        lock (m_Timer)
         {
-            m_Timer.Dispose();
-            m_Disposed = true;
+            if (!m_Disposed)
+            {
+                m_Timer.Dispose();
+                m_Disposed = true;
+            }
         }
     }
 }

@@ -170,8 +170,8 @@ namespace Unity.Licensing.Client
         {
             services
                 .AddSingleton<IConfiguration>(p => BuildClientConfiguration(p.GetService<IFileSystem>(), p.GetService<IRunningOptions>(), p.GetRequiredService<ILoggerFactory>().CreateLogger(typeof(DependencyInjection).FullName)))
-                .AddSingleton<LoggingHttpHandler<ClientConfigurationLoader>>()
-                .AddSingleton<AnalyticHttpHandler<ClientConfigurationLoader>>()
+                .AddTransient<LoggingHttpHandler<ClientConfigurationLoader>>()
+                .AddTransient<AnalyticHttpHandler<ClientConfigurationLoader>>()
                 .AddSingleton<IServicesConfiguration, ServicesConfiguration>()
                 .AddSingleton<ClientContextConfiguration>()
                 .AddSingleton<IBatchedRemoteAuditServiceConfiguration, BatchedRemoteAuditServiceConfiguration>()
@@ -227,8 +227,8 @@ namespace Unity.Licensing.Client
         public static IServiceCollection AddGenesisClientWithLogging(this IServiceCollection services)
         {
             services
-                .AddSingleton<LoggingHttpHandler<GenesisClient>>()
-                .AddSingleton<AnalyticHttpHandler<GenesisClient>>()
+                .AddTransient<LoggingHttpHandler<GenesisClient>>()
+                .AddTransient<AnalyticHttpHandler<GenesisClient>>()
                 .AddGenesisClientFromConfig()
                 .ConfigureGenesisHttpClient(builder =>
                     builder
@@ -335,8 +335,8 @@ namespace Unity.Licensing.Client
             var clientBuilder = services
                 .AddServiceConfiguration()
                 .AddSingleton<PackageServiceConfiguration>()
-                .AddSingleton<AnalyticHttpHandler<PackageService>>()
-                .AddSingleton<LoggingHttpHandler<PackageService>>()
+                .AddTransient<AnalyticHttpHandler<PackageService>>()
+                .AddTransient<LoggingHttpHandler<PackageService>>()
                 .AddSingleton<PackagesXmlSchemaValidator>()
                 .AddSingleton<IPackagesXmlReader, PackagesXmlReader>()
                 .AddHttpClient<IPackageService, PackageService>()
@@ -377,8 +377,8 @@ namespace Unity.Licensing.Client
         public static IHttpClientBuilder AddReplicationServiceClient(this IServiceCollection services)
         {
             return services
-                .AddSingleton<AnalyticHttpHandler<ReplicationService>>()
-                .AddSingleton<LoggingHttpHandler<ReplicationService>>()
+                .AddTransient<AnalyticHttpHandler<ReplicationService>>()
+                .AddTransient<LoggingHttpHandler<ReplicationService>>()
                 .AddHttpClient<IReplicationService, ReplicationService>()
                 .AddHttpMessageHandler<AnalyticHttpHandler<ReplicationService>>()
                 .AddHttpMessageHandler<LoggingHttpHandler<ReplicationService>>();
@@ -570,7 +570,7 @@ namespace Unity.Licensing.Client
         {
             services.AddSingleton<BatchedRemoteAuditService>();
             services.AddSingleton<BatchedRemoteAuditService.BatchAuditPublisher>();
-            services.AddSingleton<LoggingHttpHandler<BatchedRemoteAuditService.BatchAuditPublisher>>();
+            services.AddTransient<LoggingHttpHandler<BatchedRemoteAuditService.BatchAuditPublisher>>();
             services.AddHttpClient<BatchedRemoteAuditService.BatchAuditPublisher>()
                 .AddHttpMessageHandler<LoggingHttpHandler<BatchedRemoteAuditService.BatchAuditPublisher>>();
 

@@ -80,6 +80,18 @@ namespace Unity.Licensing.Client.Tests.Client
         }
 
         [Fact]
+        public void Diff_ReportsValidationErrorsThatWereCleared_AlsoToANullList()
+        {
+            var before = new TestEntitlementGroup { Identifier = "fixed" };
+            before.ValidationErrors.Add(EntitlementGroupError.SignatureNotVerified);
+            var after = new TestEntitlementGroup { Identifier = "fixed", ValidationErrors = null };
+
+            var change = Assert.Single(new IEntitlementGroup[] { after }.Diff(new IEntitlementGroup[] { before }, UpdateResolverSource.Unknown));
+
+            Assert.Equal((EntitlementGroupChangeReason.ValidationErrorsModified, "fixed"), (change.ChangeReason, Assert.Single(change.EntitlementGroups).Identifier));
+        }
+
+        [Fact]
         public void DisplayEntitlements_ShowAllAddsStatusAndErrors_ShowLeavesFailingGroupsOut()
         {
             var valid = new TestEntitlementGroup { Identifier = "valid-group", Entitlements = new[] { new Entitlement("com.unity.b", 1), new Entitlement("com.unity.a", 1) } };

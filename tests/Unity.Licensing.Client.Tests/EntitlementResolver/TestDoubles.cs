@@ -30,6 +30,6 @@ namespace Unity.Licensing.Client.Tests.EntitlementResolver
         public LicenseType? LicenseType => Unity.Licensing.EntitlementResolver.License.Xml.Schema.LicenseType.Client;
         public string ProductName => "Test";
         public DateTime? SubscriptionEndDate => null;
-        public IList<EntitlementGroupError> ValidationErrors { get; } = new List<EntitlementGroupError>();
+        public IList<EntitlementGroupError> ValidationErrors { get; init; } = new List<EntitlementGroupError>();
     }
 }

@@ -39,6 +39,18 @@ namespace Unity.Licensing.Client.Tests.Server
         }
 
         [Fact]
+        public void Server_WhosePipeCannotBeCreated_FailsWithItsExitCode_AndShutsDown()
+        {
+            using var client = new ClientProcess();
+            client.WriteConfig(client.UserConfigFolder, ServerFixture.Config(client.Url, 0));
+
+            var run = client.Run("--namedPipe", " ");
+
+            Assert.Equal((int)ExitCode.MultiClientPipeServerStartFailed, run.ExitCode);
+            Assert.Contains("Shut down.", run.Output);
+        }
+
+        [Fact]
         public void Server_BackgroundWork_DownloadsTheServicesConfigAndThePacl()
         {
             using var client = new ClientProcess();

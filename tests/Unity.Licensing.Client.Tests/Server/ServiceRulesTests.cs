@@ -93,7 +93,7 @@ namespace Unity.Licensing.Client.Tests.Server
         }
 
         [Fact]
-        public async Task AsyncTimer_RepeatsByTheHandlerDelay_StopsOnNeverOrStop_AndRestarts()
+        public async Task AsyncTimer_RepeatsByTheHandlerDelay_StopsOnNeverOrStopOrAFault_AndRestarts()
         {
             var ticks = 0;
             using var timer = new AsyncTimer(_ => Task.FromResult(Interlocked.Increment(ref ticks) % 3 == 0 ? AsyncTimer.Never : TimeSpan.FromMilliseconds(5)));
@@ -112,6 +112,13 @@ namespace Unity.Licensing.Client.Tests.Server
 
             Assert.Equal(AsyncTimer.TimerState.Stopped, endless.State);
             Assert.InRange(endlessTicks, ticksAtStop, ticksAtStop + 1);
+
+            var failingTicks = 0;
+            using var failing = new AsyncTimer(_ => Interlocked.Increment(ref failingTicks) == 1 ? throw new InvalidOperationException("first tick fails") : Task.FromResult(AsyncTimer.Never));
+            failing.Start();
+            await WaitUntil(() => failing.State == AsyncTimer.TimerState.Stopped);
+            failing.Start();
+            await WaitUntil(() => failingTicks == 2);
         }
 
         [Fact]

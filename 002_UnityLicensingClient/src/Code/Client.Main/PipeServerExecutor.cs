@@ -162,8 +162,8 @@ namespace Unity.Licensing.Client
             }
             finally
             {
-                m_Server.Dispose();
-                m_NotificationServer.Dispose();
+                m_Server?.Dispose();
+                m_NotificationServer?.Dispose();
                 m_Orchestrator.Dispose();
                 m_PackageEnforcer.Dispose();
                 m_PeriodicUpdateService.Dispose();
@@ -174,9 +174,12 @@ namespace Unity.Licensing.Client
 
         void OnClientConnected(object sender, IPipeHandler pipeHandler)
         {
-            Interlocked.Increment(ref m_ConnectionCount);
-            // Stop Timer
-            StopExitTimer();
+            lock (m_ExitTimer)
+            {
+                Interlocked.Increment(ref m_ConnectionCount);
+                // Stop Timer
+                StopExitTimer();
+            }
         }
 
         /// <summary>
@@ -186,10 +189,13 @@ namespace Unity.Licensing.Client
 
         void OnClientDisconnected(object sender, IPipeHandler pipeHandler)
         {
-            if (Interlocked.Decrement(ref m_ConnectionCount) == 0)
+            lock (m_ExitTimer)
             {
-                var message = TryStartExitTimer() ? "Starting licensing client's exit timer" : "Auto shutdown is disabled";
-                m_Logger.LogInformation("{AutoShutdownMessage}", message);
+                if (Interlocked.Decrement(ref m_ConnectionCount) == 0)
+                {
+                    var message = TryStartExitTimer() ? "Starting licensing client's exit timer" : "Auto shutdown is disabled";
+                    m_Logger.LogInformation("{AutoShutdownMessage}", message);
+                }
             }
         }
 

@@ -47,6 +47,7 @@ namespace Unity.Licensing.Client.Services
         /// <param name="firstRunDelay"></param>
         public void Start(TimeSpan? firstRunDelay = null)
         {
+            CancellationToken cancelToken;
             lock (m_TimerStateLock)
             {
                 if (m_State == TimerState.Disposed)
@@ -60,32 +61,41 @@ namespace Unity.Licensing.Client.Services
                 }
 
                 m_State = TimerState.Started;
-            }
 
-            m_CancellationTokenSource?.Cancel();
-            m_CancellationTokenSource = new CancellationTokenSource();
-            var cancelToken = m_CancellationTokenSource.Token;
+                m_CancellationTokenSource?.Cancel();
+                m_CancellationTokenSource?.Dispose();
+                m_CancellationTokenSource = new CancellationTokenSource();
+                cancelToken = m_CancellationTokenSource.Token;
+            }
 
             // .Run has no overload with Task<Task<TResult>> signature that allows action to be awaited asynchronously,
             // so converting to Task
             Task.Run(async () =>
             {
-                if (firstRunDelay != null)
+                try
                 {
-                    await Task.Delay(firstRunDelay.Value, cancelToken);
-                }
-
-                while (!cancelToken.IsCancellationRequested)
-                {
-                    var delay = await m_Handler(cancelToken);
-
-                    if (delay == Never)
+                    if (firstRunDelay != null)
                     {
-                        m_State = TimerState.Stopped;
-                        return;
+                        await Task.Delay(firstRunDelay.Value, cancelToken);
                     }
 
-                    await Task.Delay(delay, cancelToken);
+                    while (!cancelToken.IsCancellationRequested)
+                    {
+                        var delay = await m_Handler(cancelToken);
+
+                        if (delay == Never)
+                        {
+                            m_State = TimerState.Stopped;
+                            return;
+                        }
+
+                        await Task.Delay(delay, cancelToken);
+                    }
+                }
+                catch (Exception) when (!cancelToken.IsCancellationRequested)
+                {
+                    // A failing handler stops the timer, so that it can be started again
+                    m_State = TimerState.Stopped;
                 }
             });
         }
@@ -149,6 +159,7 @@ namespace Unity.Licensing.Client.Services
             lock (m_TimerStateLock)
             {
                 m_State = TimerState.Disposed;
+                m_CancellationTokenSource?.Dispose();
             }
         }
     }

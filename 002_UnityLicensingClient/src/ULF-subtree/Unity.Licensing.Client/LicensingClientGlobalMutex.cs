@@ -65,8 +65,8 @@ namespace Unity.Licensing.Client
         {
             m_ThreadStarted.Dispose();
             m_ResumeThread.Set();
-            m_ResumeThread.Dispose();
             m_AcquireMutexThread.Join();
+            m_ResumeThread.Dispose();
         }
     }
 }

@@ -307,7 +307,7 @@ internal class GenesisLicensingCommandExecutor : IExecutor
         await m_Output.WriteLineAsync(sb);
 
         var updateLicenseResult = await UpdateLicense();
-        if (result.Success) return Result.Ok(ExitCode.Success);
+        if (result.Success && updateLicenseResult.Success) return Result.Ok(ExitCode.Success);
 
         return Result.Fail("An error occured.", (int)updateLicenseResult.Value == 0 ?  ExitCode.SeatsUpdateFailed : updateLicenseResult.Value);
     }
@@ -325,7 +325,7 @@ internal class GenesisLicensingCommandExecutor : IExecutor
             var censoredSerial = string.IsNullOrWhiteSpace(serial)
                 ? string.Empty
                 : $" with serial {serial[..^4]}XXXX";
-            await m_Output.WriteLineAsync("Successfully activated ULF license" + censoredSerial + " for user " + (username ?? accessToken));
+            await m_Output.WriteLineAsync("Successfully activated ULF license" + censoredSerial + (username is null ? string.Empty : " for user " + username));
             return Result.Ok(ExitCode.Success);
         }
 
@@ -343,7 +343,7 @@ internal class GenesisLicensingCommandExecutor : IExecutor
         var result = await m_GenesisLicensingService.UpdateUlfLicense();
         if (result.Success)
         {
-            await m_Output.WriteLineAsync("Successfully updated ULF license for user " + (username ?? accessToken));
+            await m_Output.WriteLineAsync("Successfully updated ULF license" + (username is null ? string.Empty : " for user " + username));
             return Result.Ok(ExitCode.Success);
         }
 

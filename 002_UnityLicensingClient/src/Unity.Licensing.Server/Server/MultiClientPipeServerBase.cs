@@ -163,7 +163,6 @@ namespace Unity.Licensing.Client
                                 {
                                     ["pipeNumber"] = localPipeNumber
                                 });
-                            Interlocked.Decrement(ref m_ConnectionCount);
                             await Task.Delay(10, token); //used for cancellation, do not remove.
                             ListenToConnection(token);
                         }

@@ -21,7 +21,7 @@ namespace Unity.Licensing.Client.Configuration
 
             m_FileSystem = fileSystem;
             m_ConfigFilePath = configFilePath;
-            m_Mutex = new Mutex(false, m_ConfigFilePath.GetHashCode().ToString());
+            m_Mutex = new Mutex(false, UnityPaths.GetMutexPath(m_ConfigFilePath));
         }
 
         public IConfigFileUpdater AddOrUpdate(string key, object value)

@@ -171,8 +171,9 @@ public class GenesisLicensingService : IGenesisLicensingService
     {
         m_Logger.LogInformation("Trying to write updated entitlement license file...");
 
+        using var licenseStream = genesisResult.Value;
         var licenseResponse = new XmlDocument();
-        licenseResponse.Load(genesisResult.Value);
+        licenseResponse.Load(licenseStream);
 
         lock (s_EntitlementFileLock)
         {

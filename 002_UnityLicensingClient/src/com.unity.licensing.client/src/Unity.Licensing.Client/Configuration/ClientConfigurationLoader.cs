@@ -75,7 +75,7 @@ namespace Unity.Licensing.Client.Configuration
             using var request = new HttpRequestMessage(HttpMethod.Get, serviceConfigUri);
             try
             {
-                var response = await m_HttpClient.SendAsync(request, cancellationToken);
+                using var response = await m_HttpClient.SendAsync(request, cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
                     return Result.Ok(await response.Content.ReadAsStringAsync(cancellationToken));

@@ -114,7 +114,7 @@ namespace Unity.Licensing.Client.Extensions
                 }
 
                 // ValidationErrorModified if: currentEntitlementGroup validation errors content does not match previousEntitlementGroup validationErrors
-                if (curr.ValidationErrors != null && !curr.ValidationErrors.SequenceEqual(prev.ValidationErrors ?? Array.Empty<EntitlementGroupError>()))
+                if (!(curr.ValidationErrors ?? Array.Empty<EntitlementGroupError>()).SequenceEqual(prev.ValidationErrors ?? Array.Empty<EntitlementGroupError>()))
                 {
                     StoreResultState(EntitlementGroupChangeReason.ValidationErrorsModified, curr);
                 }

@@ -96,6 +96,7 @@ namespace Unity.Licensing.Client.Services.Replication
                 return false;
             }
 
+            using var disposableResponse = response;
             var content2 = await response.Content.ReadAsStringAsync();
 
             if (!response.IsSuccessStatusCode)
@@ -169,7 +170,7 @@ namespace Unity.Licensing.Client.Services.Replication
                         $"Zip archive entry '{entry.FullName}' resolves outside of the destination folder '{destinationRoot}'.");
                 }
 
-                if (entry.Name == string.Empty && !Directory.Exists(entryFullPath))
+                if (entry.Name == string.Empty)
                 {
                     Directory.CreateDirectory(entryFullPath);
                 }
