@@ -105,7 +105,10 @@ namespace Unity.Licensing.Platform
 
             try
             {
-                Directory.Delete(m_QueueDirectory, true);
+                // the mutex file goes only while nobody holds it, and the folder only while it is empty, so the
+                // files of a holder that joins the queue meanwhile are kept
+                IsLiveMember(Path.Combine(m_QueueDirectory, k_MutexFileName));
+                Directory.Delete(m_QueueDirectory, false);
             }
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {

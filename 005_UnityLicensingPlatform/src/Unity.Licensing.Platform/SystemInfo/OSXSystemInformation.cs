@@ -33,7 +33,7 @@ namespace Unity.Licensing.Platform.SystemInfo
             using (var identifier = Interop.CoreFoundation.CFStringCreateWithCString("IOPlatformUUID"))
             {
                 var _entry = Interop.IOKit.IORegistryEntryFromPath(0, "IOService:/");
-                SafeCFHandle propertyRef = Interop.IOKit.IORegistryEntryCreateCFProperty(_entry, identifier.DangerousGetHandle(), IntPtr.Zero, 0);
+                using SafeCFHandle propertyRef = Interop.IOKit.IORegistryEntryCreateCFProperty(_entry, identifier.DangerousGetHandle(), IntPtr.Zero, 0);
                 Interop.IOKit.IOObjectRelease(_entry);
                 return !propertyRef.IsInvalid ? Interop.CoreFoundation.CFStringToString(propertyRef) : "";
             }
@@ -44,7 +44,7 @@ namespace Unity.Licensing.Platform.SystemInfo
             using (var identifier = Interop.CoreFoundation.CFStringCreateWithCString("IOPlatformSerialNumber"))
             {
                 var _entry = Interop.IOKit.IORegistryEntryFromPath(0, "IOService:/");
-                SafeCFHandle propertyRef = Interop.IOKit.IORegistryEntryCreateCFProperty(_entry, identifier.DangerousGetHandle(), IntPtr.Zero, 0);
+                using SafeCFHandle propertyRef = Interop.IOKit.IORegistryEntryCreateCFProperty(_entry, identifier.DangerousGetHandle(), IntPtr.Zero, 0);
                 Interop.IOKit.IOObjectRelease(_entry);
                 return !propertyRef.IsInvalid ? Interop.CoreFoundation.CFStringToString(propertyRef) : "";
             }
@@ -59,13 +59,13 @@ namespace Unity.Licensing.Platform.SystemInfo
         public static string GetSystemProperty(string property)
         {
             // get length of buffer that holds value of sysctl
-            var sysctlValueLength = Marshal.AllocHGlobal(4);
+            var sysctlValueLength = Marshal.AllocHGlobal(IntPtr.Size);
             try
             {
                 var code = sysctlbyname(property, IntPtr.Zero, sysctlValueLength, IntPtr.Zero, 0);
                 if (code != 0)
                     return "";
-                var valueLength = Marshal.ReadInt32(sysctlValueLength);
+                var valueLength = (int)Marshal.ReadIntPtr(sysctlValueLength);
                 var sysctlValue = Marshal.AllocHGlobal(valueLength);
                 try
                 {
@@ -87,11 +87,11 @@ namespace Unity.Licensing.Platform.SystemInfo
 
         public static long GetSystemPropertyLong(string property)
         {
-            var sysctlValueLength = Marshal.AllocHGlobal(4);
+            var sysctlValueLength = Marshal.AllocHGlobal(IntPtr.Size);
             try
             {
                 int valueLength = 8;
-                Marshal.WriteInt32(sysctlValueLength, valueLength);
+                Marshal.WriteIntPtr(sysctlValueLength, valueLength);
                 var sysctlValue = Marshal.AllocHGlobal(8);
                 try
                 {
