@@ -82,10 +82,10 @@ namespace Unity.Licensing.Client
             Log.LogInformation("Starting named pipe server (on thread: {CurrentThreadManagedThreadId})",
                 Environment.CurrentManagedThreadId);
             var pipeFullpath = PlatformHelper.GetPipeFullPath(m_PipeName);
-            var output = PlatformHelper.PipeIsAlreadyOpened(m_PipeName);
+            var pipeAlreadyOpened = PlatformHelper.PipeIsAlreadyOpened(m_PipeName);
 
             // Sharing violation is raised in windows 
-            if (PlatformHelper.RuntimeInfo.IsWindows && output)
+            if (PlatformHelper.RuntimeInfo.IsWindows && pipeAlreadyOpened)
                 throw new InvalidOperationException("Named pipe " + m_PipeName +
                                                     " already exists");
             

@@ -70,15 +70,15 @@ internal class ManualLicenseActivationCommandExecutor : IExecutor
         return Result.Fail<ExitCode>("Failed to generate ALF file", ExitCode.GenerateLicenseActivationFailed);
     }
 
-    private async Task<Result<ExitCode>> GenerateLicenseActivationFile(string? optionsGenerateAlf, string? optionsAlfProductName, string? optionsAlfProductVersion)
+    private async Task<Result<ExitCode>> GenerateLicenseActivationFile(string? optionsActivationFolderPath, string? optionsActivationProductName, string? optionsActivationProductVersion)
     {
         await m_Output.WriteLineAsync("Generating license activation file ...");
 
         var request = new ManualLicenseActivationRequest
         {
-            FilePath = optionsGenerateAlf,
-            ProductName = optionsAlfProductName,
-            ProductVersion = optionsAlfProductVersion
+            FilePath = optionsActivationFolderPath,
+            ProductName = optionsActivationProductName,
+            ProductVersion = optionsActivationProductVersion
         };
 
         var result = m_LicenseActivationService.ProcessEntitlementActivationRequest(request);

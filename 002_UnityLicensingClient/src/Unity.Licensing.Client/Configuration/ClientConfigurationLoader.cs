@@ -122,8 +122,8 @@ namespace Unity.Licensing.Client.Configuration
                 if (File.Exists(remoteUnityConfigPath))
                 {
                     using var fileStream = File.OpenRead(remoteUnityConfigPath);
-                    using var sw = new StreamReader(fileStream);
-                    using var jsonTextReader = new JsonTextReader(sw);
+                    using var streamReader = new StreamReader(fileStream);
+                    using var jsonTextReader = new JsonTextReader(streamReader);
                     return JToken.ReadFrom(jsonTextReader) as JObject;
                 }
             }

@@ -97,9 +97,9 @@ namespace Unity.Licensing.Client.Communication.Controllers
 
         private void UpdateEntitlementLicenseFile(ITransaction transaction)
         {
-            var leaseResult = m_GenesisLicensingService.UpdateEntitlementLicenseFile()
+            var updateLicenseResult = m_GenesisLicensingService.UpdateEntitlementLicenseFile()
                 .ConfigureAwait(false).GetAwaiter().GetResult();
-            if (leaseResult.Success || leaseResult.Code == 404005)
+            if (updateLicenseResult.Success || updateLicenseResult.Code == 404005)
             {
                 transaction.Execute();
             }

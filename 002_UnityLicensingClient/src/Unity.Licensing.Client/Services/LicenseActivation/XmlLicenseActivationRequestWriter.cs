@@ -124,13 +124,13 @@ namespace Unity.Licensing.Client.Services.LicenseActivation
                 m_PlatformPermissionService
                     .DropDirectoryOwnership(folderPath);
 
-                int? takeOwnershipExitCode = m_PlatformPermissionService
+                int? dropOwnershipExitCode = m_PlatformPermissionService
                     .DropDirectoryOwnership(folderPath);
 
                 // Linux & MacOS: null returned if ownership drop wasn't performed
                 // Windows: 0 means success
-                if (takeOwnershipExitCode is not null and not 0)
-                    m_Logger.LogWarning("Could not drop directory ownership of {FolderPath}, error code: {ExitCode}", folderPath, takeOwnershipExitCode);
+                if (dropOwnershipExitCode is not null and not 0)
+                    m_Logger.LogWarning("Could not drop directory ownership of {FolderPath}, error code: {ExitCode}", folderPath, dropOwnershipExitCode);
             }
 
             if (!m_FileSystem.DirectoryExists(folderPath))

@@ -78,9 +78,9 @@ namespace Unity.Licensing.Client.Services.Package
         /// </summary>
         public bool TryGetGlobalPackageAccessControlListUrl(out Uri uri)
         {
-            var license = m_Configuration.GetConfigurationOrDefault(GlobalPackageAccessControlListUrlKey, k_DefaultPackageAclBaseUrl);
+            var globalUrl = m_Configuration.GetConfigurationOrDefault(GlobalPackageAccessControlListUrlKey, k_DefaultPackageAclBaseUrl);
 
-            if (!CommonUtils.TryGetValidServiceUrl(license, out uri))
+            if (!CommonUtils.TryGetValidServiceUrl(globalUrl, out uri))
                 uri = new Uri(k_DefaultPackageAclBaseUrl);
 
             uri = new Uri(uri, k_DefaultPackageAclEndpointUrl);

@@ -97,18 +97,18 @@ namespace Unity.Licensing.Client.Services.Replication
             }
 
             using var disposableResponse = response;
-            var content2 = await response.Content.ReadAsStringAsync();
+            var responseContent = await response.Content.ReadAsStringAsync();
 
             if (!response.IsSuccessStatusCode)
             {
                 m_Logger.LogError(
                     "Error while sending request to {SyncRoute} ({response.StatusCode}) {ResponseContent}",
-                    licenseSyncRoute, response.StatusCode, content2);
+                    licenseSyncRoute, response.StatusCode, responseContent);
 
                 return false;
             }
 
-            if (string.IsNullOrEmpty(content2))
+            if (string.IsNullOrEmpty(responseContent))
             {
                 m_Logger.LogError(
                     "Error while reading response from {SyncRoute} ({response.StatusCode}). No content found in the response",
