@@ -309,7 +309,7 @@ internal class GenesisLicensingCommandExecutor : IExecutor
         var updateLicenseResult = await UpdateLicense();
         if (result.Success && updateLicenseResult.Success) return Result.Ok(ExitCode.Success);
 
-        return Result.Fail("An error occured.", (int)updateLicenseResult.Value == 0 ?  ExitCode.SeatsUpdateFailed : updateLicenseResult.Value);
+        return Result.Fail("An error occured.", updateLicenseResult.Value == ExitCode.Success ?  ExitCode.SeatsUpdateFailed : updateLicenseResult.Value);
     }
 
     private async Task<Result<ExitCode>> ActivateUlf(string serial, string accessToken, string username, string password)

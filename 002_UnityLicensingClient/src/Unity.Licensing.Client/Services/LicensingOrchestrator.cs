@@ -403,8 +403,7 @@ namespace Unity.Licensing.Client.Services
         public Result OnClientHandshakeSuccess(IPipeContext pipeContext, ITransaction transaction)
         {
             m_ActiveEditorSessionIds.TryAdd(pipeContext.SessionId, byte.MinValue);
-            var result = EnsureLicense(transaction).ConfigureAwait(false).GetAwaiter().GetResult();
-            return result;
+            return EnsureLicense(transaction).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         public void OnClientDisconnected(object sender, IPipeHandler pipeHandler)

@@ -24,8 +24,7 @@ public class LoggingHttpHandler<TConsumer> : DelegatingHandler
         var requestContent = string.Empty;
         if (request.Content != null)
         {
-            var temp = await request.Content.ReadAsStringAsync(cancellationToken);
-            requestContent = temp;
+            requestContent = await request.Content.ReadAsStringAsync(cancellationToken);
         }
 
         HttpResponseMessage response;
@@ -44,12 +43,12 @@ public class LoggingHttpHandler<TConsumer> : DelegatingHandler
 
         var logLevel = response.IsSuccessStatusCode ? LogLevel.Debug : LogLevel.Warning;
         
-        var temp2 = await response.Content.ReadAsStringAsync(cancellationToken);
+        var responseContent = await response.Content.ReadAsStringAsync(cancellationToken);
         // Write out the response to the log
         m_Logger.Log(logLevel, "Handled response: [{response.StatusCode:D} | {response.ReasonPhrase} | {ResponseContent}] from request: [{request.Method} | {request.RequestUri} | {RequestContent}]", 
             response.StatusCode, 
             response.ReasonPhrase, 
-            temp2, 
+            responseContent, 
             request.Method,
             request.RequestUri,
             requestContent

@@ -52,13 +52,11 @@ internal class FeatureStatusController : Controller<FeatureStatusRequest>
             return response;
         }
 
-        var fetureStatusResponse  = selectedFeature switch
+        return selectedFeature switch
         {
             Feature.Borrow => GetBorrowFeatureStatus().GetAwaiter().GetResult(),
             _ => response
         };
-        
-        return fetureStatusResponse;
     }
 
     private async Task<FeatureStatusResponse> GetBorrowFeatureStatus()

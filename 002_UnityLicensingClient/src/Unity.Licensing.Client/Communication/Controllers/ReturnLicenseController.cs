@@ -47,7 +47,7 @@ namespace Unity.Licensing.Client.Communication.Controllers
         private ReturnLicenseResponse UpdateLicensesAndCreateResponse(
             bool sessionDestroyed = false, string errorMessage = null)
         {
-            var statusCode = (HttpStatusCode)(sessionDestroyed ? HttpStatusCode.OK : HttpStatusCode.BadGateway);
+            var statusCode = sessionDestroyed ? HttpStatusCode.OK : HttpStatusCode.BadGateway;
             var status = sessionDestroyed ? "License session destroyed." : errorMessage;
 
             if (!m_Orchestrator.TryUpdateResolver(null, out var resolverError))

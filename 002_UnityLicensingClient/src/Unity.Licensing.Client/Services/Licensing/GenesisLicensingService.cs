@@ -328,8 +328,7 @@ public class GenesisLicensingService : IGenesisLicensingService
             return Result.Fail(licenseResult.Code, licenseResult.Error, transaction);
         }
 
-        var rxId = licenseResult.Value?.Rx;
-        transaction.RxId = rxId;
+        transaction.RxId = licenseResult.Value?.Rx;
         transaction.LicenseRequestStream = ulfStreamForSecondRequest;
 
         return Result.Ok(transaction, licenseResult.Code);

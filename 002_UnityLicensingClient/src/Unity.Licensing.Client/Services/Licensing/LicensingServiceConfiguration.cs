@@ -20,7 +20,7 @@ namespace Unity.Licensing.Client.Services.Licensing
         internal const string ToolsetConfigKey = "toolset";
         internal const string InvalidErrorMessage = "Invalid servicesConfiguration for licensing. Make sure the licensingServiceBaseUrl servicesConfiguration is a valid URL";
         internal const string OfflineValidityEndingNotificationIntervalDaysKey = "offlineValidityEndingNotificationIntervalDays";
-        readonly ILogger<LicensingServiceConfiguration> k_Logger;
+        readonly ILogger<LicensingServiceConfiguration> m_Logger;
         readonly IServicesConfiguration m_ServicesConfiguration;
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace Unity.Licensing.Client.Services.Licensing
         public LicensingServiceConfiguration(ILogger<LicensingServiceConfiguration> logger, IServicesConfiguration servicesConfiguration)
         {
             m_ServicesConfiguration = servicesConfiguration;
-            k_Logger = logger;
+            m_Logger = logger;
             ClientContextConfiguration = new ClientContextConfiguration(servicesConfiguration);
         }
 
@@ -69,12 +69,12 @@ namespace Unity.Licensing.Client.Services.Licensing
                     if (m_ServicesConfiguration.TryGetConfiguration<string>(OfflineValidityEndingNotificationIntervalDaysKey, out var intervals))
                         return string.IsNullOrEmpty(intervals)
                             ? new List<double>()
-                            : ((IEnumerable<double>)intervals.Split(',')
+                            : intervals.Split(',')
                                 .Select(Convert.ToDouble)
-                                .OrderByDescending(x => x)).ToList();
+                                .OrderByDescending(x => x).ToList();
                 }
                 catch (Exception e) {
-                    k_Logger.LogError(e, "Could not parse {ConfigKey}, exceptionMessage: {ExceptionMessage}", OfflineValidityEndingNotificationIntervalDaysKey, e.Message);
+                    m_Logger.LogError(e, "Could not parse {ConfigKey}, exceptionMessage: {ExceptionMessage}", OfflineValidityEndingNotificationIntervalDaysKey, e.Message);
                 }
 
                 return null;
@@ -90,7 +90,7 @@ namespace Unity.Licensing.Client.Services.Licensing
                     timeoutSeconds = k_DefaultLicensingServerTimeoutSeconds;
 
                 if (timeoutSeconds < k_MinimumLicensingServerTimeoutSeconds || timeoutSeconds > k_MaximumLicensingServerTimeoutSeconds) {
-                    k_Logger.LogWarning("Capping {LicensingServiceTimeoutSecondsConfigKey}'s value of {TimeoutSeconds} to be between {MinimumLicensingServerTimeoutSeconds} and {MaximumLicensingServerTimeoutSeconds}", LicensingServiceTimeoutSecondsConfigKey, timeoutSeconds, k_MinimumLicensingServerTimeoutSeconds, k_MaximumLicensingServerTimeoutSeconds);
+                    m_Logger.LogWarning("Capping {LicensingServiceTimeoutSecondsConfigKey}'s value of {TimeoutSeconds} to be between {MinimumLicensingServerTimeoutSeconds} and {MaximumLicensingServerTimeoutSeconds}", LicensingServiceTimeoutSecondsConfigKey, timeoutSeconds, k_MinimumLicensingServerTimeoutSeconds, k_MaximumLicensingServerTimeoutSeconds);
                     timeoutSeconds = Math.Min(k_MaximumLicensingServerTimeoutSeconds, Math.Max((int)timeoutSeconds, k_MinimumLicensingServerTimeoutSeconds));
                 }
 
